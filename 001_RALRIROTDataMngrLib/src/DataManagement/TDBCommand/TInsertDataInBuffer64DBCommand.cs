@@ -1,0 +1,203 @@
+namespace RALRIRO.TDataMngrLib.DataManagement.TDBCommand
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Diagnostics;
+    using System.Text;
+    using RALRIRO.SrvKernel.Logging;
+    using RALRIRO.SrvKernel.SrvCommand.Sending;
+    using RALRIRO.SrvKernel.SrvDataBase;
+    using RWLog.DriverDataBase;
+
+    /// <summary>
+    /// Команда вставки новых пришедших данных 64-битных устройств в таблицу необработанных данных БД.
+    /// </summary>
+    internal class TInsertDataInBuffer64DBCommand : TDbCommand
+    {
+
+        #region Выражения SQL-команды
+
+        private const string SQL_QUERY = @"INSERT INTO datagpsbuffer_on64 
+        (Mobitel_ID,LogID, Latitude, Longitude,  Direction, Acceleration, UnixTime, 
+        Speed, Valid, Satellites, RssiGsm, `Events`, SensorsSet, Voltage,DGPS,Sensors, SrvPacketID)
+            VALUES  ";
+
+        private const string msSQL_QUERY = @"INSERT INTO datagpsbuffer_on64 
+        (Mobitel_ID,LogID, Latitude, Longitude,  Direction, Acceleration, UnixTime, 
+        Speed, Valid, Satellites, RssiGsm, Events, SensorsSet, Voltage,DGPS,Sensors, SrvPacketID)
+            VALUES  ";
+
+        #endregion
+
+        protected Stopwatch myStopwatch = new Stopwatch();
+
+        /// <summary>
+        /// Конструктор.
+        /// </summary>
+        /// <param name="connectionString">Строка соединения.</param>
+        public TInsertDataInBuffer64DBCommand(string connectionString)
+            : base(connectionString)
+        {
+        }
+
+        /// <summary>
+        /// Выполнить инициализацию.
+        /// </summary>
+        /// <param name="initObjects">Строки со значениями для параметров.</param>
+        public override void Init(params object[] initObjects)
+        {
+            string[] names = (string[])initObjects[0];
+
+            if (names == null || names.Length == 0)
+            {
+                throw new ArgumentNullException("string[] Rows",
+                    "Srv_42. В метод инициализации (Init) команды вставки новых данных не передан массив строк данных");
+            }
+
+            if (names.Length > 1000)
+            {
+                int valuesIndex = 0;
+                int chunkSize = 1000;
+                string[] buffer;
+
+                do
+                {
+                    buffer = new string[chunkSize];
+                    for (int i = 0; i < chunkSize; i++)
+                    {
+                        buffer[i] = names[valuesIndex];
+                        valuesIndex++;
+                    }
+
+                    db.SetNewCommand = this.MyDbCommand;
+
+                    if (DriverDb.TypeDataBaseUsing == (int)TypeDataBase.MySQL)
+                    {
+                        var builderForInsert = new StringBuilder(SQL_QUERY);
+                        builderForInsert.Append(GetRowsFowsRorInsert(buffer));
+                        db.CommandText(builderForInsert.ToString());
+                    }
+                    else if (DriverDb.TypeDataBaseUsing == (int)TypeDataBase.MSSQL)
+                    {
+                        var builderForInsert = new StringBuilder(msSQL_QUERY);
+                        builderForInsert.Append(GetRowsFowsRorInsert(buffer));
+                        db.CommandText(builderForInsert.ToString());
+                    }
+
+                    // Промежуточные порции вставляются сразу, последняя - при выполнении команды.
+                    InternalExecute();
+
+                    chunkSize = Math.Min(1000, names.Length - valuesIndex);
+                }
+                while (names.Length - valuesIndex > 1000);
+
+                buffer = new string[chunkSize];
+                for (int i = 0; i < chunkSize; i++)
+                {
+                    buffer[i] = names[valuesIndex];
+                    valuesIndex++;
+                }
+
+                db.SetNewCommand = this.MyDbCommand;
+
+                if (DriverDb.TypeDataBaseUsing == (int)TypeDataBase.MySQL)
+                {
+                    var builderForInsert = new StringBuilder(SQL_QUERY);
+                    builderForInsert.Append(GetRowsFowsRorInsert(buffer));
+                    db.CommandText(builderForInsert.ToString());
+                }
+                else if (DriverDb.TypeDataBaseUsing == (int)TypeDataBase.MSSQL)
+                {
+                    var builderForInsert = new StringBuilder(msSQL_QUERY);
+                    builderForInsert.Append(GetRowsFowsRorInsert(buffer));
+                    db.CommandText(builderForInsert.ToString());
+                }
+            }
+            else
+            {
+                db.SetNewCommand = this.MyDbCommand;
+
+                if (DriverDb.TypeDataBaseUsing == (int)TypeDataBase.MySQL)
+                {
+                    var builder = new StringBuilder(SQL_QUERY);
+                    builder.Append(GetRowsFowsRorInsert(names));
+                    db.CommandText(builder.ToString());
+                }
+                else if (DriverDb.TypeDataBaseUsing == (int)TypeDataBase.MSSQL)
+                {
+                    var builder = new StringBuilder(msSQL_QUERY);
+                    builder.Append(GetRowsFowsRorInsert(names));
+                    db.CommandText(builder.ToString());
+                }
+            }
+        }
+
+        /// <summary>
+        /// Нужно ли выполнять запрос, если операция Init окончилась неудачно.
+        /// </summary>
+        /// <returns>True - если нужно выполнять запрос, false - если нет.</returns>
+        protected override bool NeedExecuteAfterFailure()
+        {
+            return false;
+        }
+
+        /// <summary>
+        /// Получить строку значений для вставки
+        /// </summary>
+        /// <param name="rows">Строки со значениями.</param>
+        /// <returns></returns>
+        private string GetRowsFowsRorInsert(params string[] rows)
+        {
+            var valuesForInsert = new StringBuilder(String.Empty);
+
+            List<string> valuesList = new List<string>();
+
+            foreach (string val in rows)
+            {
+                if (!valuesList.Contains(val))
+                {
+                    if (valuesForInsert.Length != 0)
+                    {
+                        valuesForInsert.Append(",");
+                    }
+
+                    valuesForInsert.Append("(").Append(val).Append(")");
+
+                    valuesList.Add(val);
+                }
+                else
+                {
+                    Logger.Write("datagpsbuffer_on64:: задвоение данных ", val);
+                }
+            }
+            valuesList.Clear();
+
+            return valuesForInsert.ToString();
+        }
+
+
+        /// <summary>
+        /// Внутренний метод выполнения
+        /// </summary>
+        /// <returns></returns>
+        protected override ExecutionStatus InternalExecute()
+        {
+            myStopwatch.Reset();
+            myStopwatch.Start();
+
+            db.CommandSqlConnection(Connection);
+            db.SetCommandTimeout(120);
+            db.CommandConnectionOpen();
+            db.CommandExecuteNonQuery();
+
+            myStopwatch.Stop();
+            long _explodTime = (1000000L * myStopwatch.ElapsedTicks) / Stopwatch.Frequency;
+
+            Logger.Write("datagpsbuffer_on64:: ", _explodTime.ToString());
+
+            return ExecutionStatus.NoError;
+        }
+
+
+    }
+}
