@@ -185,11 +185,11 @@ namespace RALRIRO.TDataMngrLib.Tests
                 this.listener.Start();
                 new Thread(() =>
                 {
-                    this.client = this.listener.AcceptTcpClient();
-                    var reader = new StreamReader(this.client.GetStream());
-                    var writer = new StreamWriter(this.client.GetStream()) { AutoFlush = true, NewLine = "\n" };
                     try
                     {
+                        this.client = this.listener.AcceptTcpClient();
+                        var reader = new StreamReader(this.client.GetStream());
+                        var writer = new StreamWriter(this.client.GetStream()) { AutoFlush = true, NewLine = "\n" };
                         for (string line; (line = reader.ReadLine()) != null;)
                         {
                             lock (this.Received)
@@ -203,7 +203,7 @@ namespace RALRIRO.TDataMngrLib.Tests
                             }
                         }
                     }
-                    catch (IOException)
+                    catch (Exception ex) when (ex is IOException || ex is SocketException)
                     {
                     }
                 }) { IsBackground = true }.Start();
