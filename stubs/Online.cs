@@ -151,10 +151,6 @@ namespace RALRIRO.Protocol.Online
                         return result;
                 }
             }
-            catch (PacketDisassemblingException)
-            {
-                throw;
-            }
             catch (Exception ex) when (ex is FormatException || ex is OverflowException || ex is InvalidCastException)
             {
                 throw new PacketDisassemblingException(line);

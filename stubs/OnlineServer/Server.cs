@@ -33,6 +33,11 @@ namespace RALRIRO.OnlineServer
         /// </summary>
         private readonly List<KeyValuePair<string, GpsRecord>> records = new List<KeyValuePair<string, GpsRecord>>();
 
+        /// <summary>
+        /// Наибольший SrvPacketID файла данных.
+        /// </summary>
+        private readonly long lastPacketID;
+
         /// <param name="port">Порт на 127.0.0.1 (0 - любой свободный).</param>
         /// <param name="login">Логин клиента.</param>
         /// <param name="password">Пароль клиента.</param>
@@ -50,6 +55,7 @@ namespace RALRIRO.OnlineServer
                     line.Substring(0, comma).Trim(), PacketCodec.DisassembleRecord(line.Substring(comma + 1))));
             }
 
+            this.lastPacketID = this.records.Select(record => record.Value.SrvPacketID).DefaultIfEmpty(0).Max();
             this.listener = new TcpListener(IPAddress.Loopback, port);
         }
 
@@ -139,9 +145,8 @@ namespace RALRIRO.OnlineServer
             if (request is PacketAuthentication auth)
             {
                 authenticated = auth.Login == this.login && auth.Password == this.password;
-                long lastPacketID = this.records.Select(record => record.Value.SrvPacketID).DefaultIfEmpty(0).Max();
-                this.log.WriteLine("AUTH {0}: {1}", auth.Login, authenticated ? "accepted, last packet " + lastPacketID : "refused");
-                return new PacketAckExSr { ConState = authenticated ? 0 : 1, MessageID = messageID, IDLastPack = authenticated ? lastPacketID : 0 };
+                this.log.WriteLine("AUTH {0}: {1}", auth.Login, authenticated ? "accepted, last packet " + this.lastPacketID : "refused");
+                return new PacketAckExSr { ConState = authenticated ? 0 : 1, MessageID = messageID, IDLastPack = authenticated ? this.lastPacketID : 0 };
             }
 
             if (request is PacketQuery query && authenticated)
