@@ -39,6 +39,17 @@ namespace RALRIRO.TDataMngrLib.Tests
         }
 
         [Fact]
+        public void ADevIdShortOfTwoTeletracksIsKeptForOneOnly()
+        {
+            DataManager dataManager = Db.Reset("INSERT INTO mobitels VALUES (1, 'A032', 0, 5, 0), (2, 'A032', 0, 7, 0);");
+
+            Assert.True(dataManager.InitLocalCache());
+
+            Assert.True(dataManager.TryGetMobitelID("A032", out int mobitelID));
+            Assert.Equal(new[] { mobitelID }, new[] { 1, 2 }.Where(id => dataManager.TryGetDevIdShort(id, out _)));
+        }
+
+        [Fact]
         public void ServerSettingsComeFromServiceInit()
         {
             DataManager dataManager = Db.Reset("INSERT INTO ServiceInit VALUES (3, 'srv.local', 4000, 'user', ''), (1, 'other', 1, 'x', 'y');");

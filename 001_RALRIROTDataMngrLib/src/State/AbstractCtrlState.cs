@@ -35,6 +35,11 @@ namespace RALRIRO.TDataMngrLib.State
         protected volatile EventWaitHandle waitEvent;
 
         /// <summary>
+        /// Объект синхронизации: событие не закрывается, пока другой поток его устанавливает.
+        /// </summary>
+        protected readonly object waitEventSync = new object();
+
+        /// <summary>
         /// Получен ли ответ от сервера.
         /// </summary>
         protected volatile bool answerReceived;
@@ -109,10 +114,13 @@ namespace RALRIRO.TDataMngrLib.State
         protected virtual void FinalizeRun()
         {
             // Освобождаем событие, если оно было создано.
-            if (this.waitEvent != null)
+            lock (this.waitEventSync)
             {
-                this.waitEvent.Close();
-                this.waitEvent = null;
+                if (this.waitEvent != null)
+                {
+                    this.waitEvent.Close();
+                    this.waitEvent = null;
+                }
             }
         }
 
@@ -224,9 +232,12 @@ namespace RALRIRO.TDataMngrLib.State
         {
             this.shouldStop = true;
 
-            if (this.waitEvent != null)
+            lock (this.waitEventSync)
             {
-                this.waitEvent.Set();
+                if (this.waitEvent != null)
+                {
+                    this.waitEvent.Set();
+                }
             }
         }
 

@@ -89,9 +89,12 @@ namespace RALRIRO.TDataMngrLib.State
                 WriteErrorCommand(HandleCmdParam.Packet.GetType().Name);
             }
 
-            if (this.waitEvent != null)
+            lock (this.waitEventSync)
             {
-                this.waitEvent.Set();
+                if (this.waitEvent != null)
+                {
+                    this.waitEvent.Set();
+                }
             }
         }
 

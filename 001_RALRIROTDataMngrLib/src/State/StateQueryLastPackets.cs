@@ -158,9 +158,12 @@ namespace RALRIRO.TDataMngrLib.State
                 WriteErrorCommand(commandTypeName);
             }
 
-            if (this.waitEvent != null)
+            lock (this.waitEventSync)
             {
-                this.waitEvent.Set();
+                if (this.waitEvent != null)
+                {
+                    this.waitEvent.Set();
+                }
             }
         }
 

@@ -45,13 +45,15 @@ namespace RALRIRO.TDataMngrLib.DataManagement.Cache
         {
             if (mobitelsCfgMobIdKey.ContainsKey(сonfig.MobitelID))
             {
+                mobitelsCfgDevIdKey.Remove(mobitelsCfgMobIdKey[сonfig.MobitelID]);
                 mobitelsCfgMobIdKey.Remove(сonfig.MobitelID);
             }
             
-            // If a device moved to another DevIdShort, its old DevIdShort entry stays in the
-            // DevIdShort map; only the MobitelID mapping is replaced.
+            // An old entry leaves both maps, so a device that moved to another DevIdShort, or a
+            // DevIdShort that passed to another device, leaves no stale lookup behind.
             if (mobitelsCfgDevIdKey.ContainsKey(сonfig.DevIdShort))
             {
+                mobitelsCfgMobIdKey.Remove(mobitelsCfgDevIdKey[сonfig.DevIdShort].MobitelID);
                 mobitelsCfgDevIdKey.Remove(сonfig.DevIdShort);
             }
 
