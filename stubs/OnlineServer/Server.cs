@@ -97,9 +97,9 @@ namespace RALRIRO.OnlineServer
                     new Thread(() => this.Serve(client)) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception ex) when (ex is SocketException || ex is InvalidOperationException)
             {
-                // Сервер остановлен.
+                // Сервер остановлен (в том числе до первого ожидания подключения).
             }
         }
 

@@ -203,7 +203,7 @@ namespace RALRIRO.TDataMngrLib.Tests
                             }
                         }
                     }
-                    catch (Exception ex) when (ex is IOException || ex is SocketException || ex is ObjectDisposedException)
+                    catch (Exception ex) when (ex is IOException || ex is SocketException || ex is InvalidOperationException)
                     {
                     }
                 }) { IsBackground = true }.Start();
