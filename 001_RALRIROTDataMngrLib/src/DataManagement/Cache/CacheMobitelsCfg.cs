@@ -41,30 +41,30 @@ namespace RALRIRO.TDataMngrLib.DataManagement.Cache
         /// Any old entry under either key is removed first, so a repeated MobitelID or DevIdShort
         /// replaces the entry instead of making Add throw.
         /// </summary>
-        internal void AddRow(MobitelCfg сonfig)
+        internal void AddRow(MobitelCfg config)
         {
-            if (mobitelsCfgMobIdKey.ContainsKey(сonfig.MobitelID))
+            if (mobitelsCfgMobIdKey.ContainsKey(config.MobitelID))
             {
-                mobitelsCfgDevIdKey.Remove(mobitelsCfgMobIdKey[сonfig.MobitelID]);
-                mobitelsCfgMobIdKey.Remove(сonfig.MobitelID);
+                mobitelsCfgDevIdKey.Remove(mobitelsCfgMobIdKey[config.MobitelID]);
+                mobitelsCfgMobIdKey.Remove(config.MobitelID);
             }
             
             // An old entry leaves both maps, so a device that moved to another DevIdShort, or a
             // DevIdShort that passed to another device, leaves no stale lookup behind.
-            if (mobitelsCfgDevIdKey.ContainsKey(сonfig.DevIdShort))
+            if (mobitelsCfgDevIdKey.ContainsKey(config.DevIdShort))
             {
-                mobitelsCfgMobIdKey.Remove(mobitelsCfgDevIdKey[сonfig.DevIdShort].MobitelID);
-                mobitelsCfgDevIdKey.Remove(сonfig.DevIdShort);
+                mobitelsCfgMobIdKey.Remove(mobitelsCfgDevIdKey[config.DevIdShort].MobitelID);
+                mobitelsCfgDevIdKey.Remove(config.DevIdShort);
             }
 
    
 
             // An empty DevIdShort means the device is not monitored; such a config is removed and
             // not re-added, so lookups for it then fail.
-            if (сonfig.DevIdShort != "")   //если устройство на мониторинг не добавлено - то они не добавляються в кеш телетреков
+            if (config.DevIdShort != "")   //если устройство на мониторинг не добавлено - то они не добавляються в кеш телетреков
             {
-                mobitelsCfgMobIdKey.Add(сonfig.MobitelID, сonfig.DevIdShort);            
-                mobitelsCfgDevIdKey.Add(сonfig.DevIdShort, сonfig);
+                mobitelsCfgMobIdKey.Add(config.MobitelID, config.DevIdShort);            
+                mobitelsCfgDevIdKey.Add(config.DevIdShort, config);
             }
 
            
