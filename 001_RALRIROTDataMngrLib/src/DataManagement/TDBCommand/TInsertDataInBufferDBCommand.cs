@@ -45,15 +45,15 @@ namespace RALRIRO.TDataMngrLib.DataManagement.TDBCommand
         /// <param name="initObjects">Строки со значениями для параметров.</param>
         public override void Init(params object[] initObjects)
         {
-            string[] names = (string[])initObjects[0];
+            string[] rows = (string[])initObjects[0];
 
-            if (names == null || names.Length == 0)
+            if (rows == null || rows.Length == 0)
             {
                 throw new ArgumentNullException("string[] Rows",
                     "Srv_42. В метод инициализации (Init) команды вставки новых данных не передан массив строк данных");
             }
 
-            if (names.Length > 1000)
+            if (rows.Length > 1000)
             {
                 int valuesIndex = 0;
                 int chunkSize = 1000;
@@ -64,7 +64,7 @@ namespace RALRIRO.TDataMngrLib.DataManagement.TDBCommand
                     buffer = new string[chunkSize];
                     for (int i = 0; i < chunkSize; i++)
                     {
-                        buffer[i] = names[valuesIndex];
+                        buffer[i] = rows[valuesIndex];
                         valuesIndex++;
                     }
 
@@ -72,27 +72,27 @@ namespace RALRIRO.TDataMngrLib.DataManagement.TDBCommand
                     if (DriverDb.TypeDataBaseUsing == (int)TypeDataBase.MySQL)
                     {
                         var builderForInsert = new StringBuilder(SQL_QUERY);
-                        builderForInsert.Append(GetRowsFowsRorInsert(buffer));
+                        builderForInsert.Append(GetRowsForInsert(buffer));
                         db.CommandText(builderForInsert.ToString());
                     }
                     else if (DriverDb.TypeDataBaseUsing == (int)TypeDataBase.MSSQL)
                     {
                         var builderForInsert = new StringBuilder(msSQL_QUERY);
-                        builderForInsert.Append(GetRowsFowsRorInsert(buffer));
+                        builderForInsert.Append(GetRowsForInsert(buffer));
                         db.CommandText(builderForInsert.ToString());
                     }
 
                     // Промежуточные порции вставляются сразу, последняя - при выполнении команды.
                     InternalExecute();
 
-                    chunkSize = Math.Min(1000, names.Length - valuesIndex);
+                    chunkSize = Math.Min(1000, rows.Length - valuesIndex);
                 }
-                while (names.Length - valuesIndex > 1000);
+                while (rows.Length - valuesIndex > 1000);
 
                 buffer = new string[chunkSize];
                 for (int i = 0; i < chunkSize; i++)
                 {
-                    buffer[i] = names[valuesIndex];
+                    buffer[i] = rows[valuesIndex];
                     valuesIndex++;
                 }
 
@@ -100,13 +100,13 @@ namespace RALRIRO.TDataMngrLib.DataManagement.TDBCommand
                 if (DriverDb.TypeDataBaseUsing == (int)TypeDataBase.MySQL)
                 {
                     var builderForInsert = new StringBuilder(SQL_QUERY);
-                    builderForInsert.Append(GetRowsFowsRorInsert(buffer));
+                    builderForInsert.Append(GetRowsForInsert(buffer));
                     db.CommandText(builderForInsert.ToString());
                 }
                 else if (DriverDb.TypeDataBaseUsing == (int)TypeDataBase.MSSQL)
                 {
                     var builderForInsert = new StringBuilder(msSQL_QUERY);
-                    builderForInsert.Append(GetRowsFowsRorInsert(buffer));
+                    builderForInsert.Append(GetRowsForInsert(buffer));
                     db.CommandText(builderForInsert.ToString());
                 }
             }
@@ -117,13 +117,13 @@ namespace RALRIRO.TDataMngrLib.DataManagement.TDBCommand
                 if (DriverDb.TypeDataBaseUsing == (int)TypeDataBase.MySQL)
                 {
                     var builder = new StringBuilder(SQL_QUERY);
-                    builder.Append(GetRowsFowsRorInsert(names));
+                    builder.Append(GetRowsForInsert(rows));
                     db.CommandText(builder.ToString());
                 }
                 else if (DriverDb.TypeDataBaseUsing == (int)TypeDataBase.MSSQL)
                 {
                     var builder = new StringBuilder(msSQL_QUERY);
-                    builder.Append(GetRowsFowsRorInsert(names));
+                    builder.Append(GetRowsForInsert(rows));
                     db.CommandText(builder.ToString());
                 }
 
@@ -145,7 +145,7 @@ namespace RALRIRO.TDataMngrLib.DataManagement.TDBCommand
         /// </summary>
         /// <param name="rows">Строки со значениями.</param>
         /// <returns></returns>
-        private string GetRowsFowsRorInsert(params string[] rows)
+        private string GetRowsForInsert(params string[] rows)
         {
             var valuesForInsert = new StringBuilder(String.Empty);
             foreach (string val in rows)
@@ -177,9 +177,9 @@ namespace RALRIRO.TDataMngrLib.DataManagement.TDBCommand
             db.CommandExecuteNonQuery();
 
             myStopwatch.Stop();
-            long _explodTime = (1000000L * myStopwatch.ElapsedTicks) / Stopwatch.Frequency;
+            long elapsedMicroseconds = (1000000L * myStopwatch.ElapsedTicks) / Stopwatch.Frequency;
 
-            RALRIRO.SrvKernel.Logging.Logger.Write("datagpsbuffer_on:: ", _explodTime.ToString());
+            RALRIRO.SrvKernel.Logging.Logger.Write("datagpsbuffer_on:: ", elapsedMicroseconds.ToString());
 
             return ExecutionStatus.NoError;
         }
