@@ -38,11 +38,6 @@
 
         #region Поля класса
         /// <summary>
-        /// Only the static DriverDb.TypeDataBaseUsing is read below: 0 selects the MySQL readers
-        /// and 1 the SQL Server readers; any other value reads nothing.
-        /// </summary>
-        RWLog.DriverDataBase.DriverDb db=new RWLog.DriverDataBase.DriverDb();
-        /// <summary>
         /// The locks are static, so they serialize access across all DataManager instances, even
         /// though each instance holds its own caches.
         /// </summary>

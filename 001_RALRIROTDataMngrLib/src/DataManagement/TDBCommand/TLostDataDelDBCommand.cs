@@ -26,8 +26,6 @@ namespace RALRIRO.TDataMngrLib.DataManagement.TDBCommand
         /// </summary>
         private const string PARAM_BEGIN_SRVPACKET_ID = "BeginSrvPacketID";
 
-        private DriverDb db = new DriverDb();
-
         /// <summary>
         /// Конструктор.
         /// </summary>

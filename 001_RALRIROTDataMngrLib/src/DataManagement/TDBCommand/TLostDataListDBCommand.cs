@@ -17,8 +17,6 @@ namespace RALRIRO.TDataMngrLib.DataManagement.TDBCommand
         private const string SQL_QUERY =
             @"SELECT Mobitel_ID, Begin_SrvPacketID, End_SrvPacketID FROM datagpslost_on ORDER BY Mobitel_ID, Begin_SrvPacketID";
 
-        private DriverDb db = new DriverDb();
-
         /// <summary>
         /// Конструктор.
         /// </summary>

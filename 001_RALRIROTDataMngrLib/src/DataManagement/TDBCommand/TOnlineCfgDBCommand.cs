@@ -16,8 +16,6 @@ namespace RALRIRO.TDataMngrLib.DataManagement.TDBCommand
         /// </summary>
         private const string QUERY = "SELECT * FROM ServiceInit WHERE ServiceType_ID = 3";
 
-        private DriverDb db = new DriverDb();
-
         /// <summary>
         /// Конструктор.
         /// </summary>

@@ -15,8 +15,6 @@ namespace RALRIRO.TDataMngrLib.DataManagement.TDBCommand
         /// </summary>
         private const string PROC_NAME = "OnTransferBuffer64";
 
-        private DriverDb db = new DriverDb();
-
         /// <summary>
         /// Конструктор.
         /// </summary>

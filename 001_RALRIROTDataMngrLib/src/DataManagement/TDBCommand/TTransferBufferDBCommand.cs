@@ -15,8 +15,6 @@ namespace RALRIRO.TDataMngrLib.DataManagement.TDBCommand
         /// </summary>
         private readonly string _procName = "OnTransferBuffer";
 
-        private DriverDb db = new DriverDb();
-
         /// <summary>
         /// Конструктор.
         /// </summary>
