@@ -17,6 +17,7 @@
     using RALRIRO.SrvKernel.SrvCommand.Sending;
     using RALRIRO.SrvKernel.Logging;
     using RALRIRO.SrvKernel.ErrorHandling;
+    using RALRIRO.SrvKernel.SrvDataBase;
     using RALRIRO.SrvKernel.Util;
     using RALRIRO.Sockets.Srv;
     using RWLog;
@@ -224,7 +225,7 @@
                 {
                     List<MobitelCfg> listMobitelCfg = new List<MobitelCfg>();
 
-                    if (DriverDb.TypeDataBaseUsing==0){
+                    if (DriverDb.TypeDataBaseUsing==(int)TypeDataBase.MySQL){
                     using (MySqlDataReader reader = (MySqlDataReader)command.ExecuteReader(ref result))
                     {
                         if ((result == ExecutionStatus.OK) && (reader != null))
@@ -250,8 +251,8 @@
                             }
                         }
                     }
-                    }//end 0
-                    if (DriverDb.TypeDataBaseUsing == 1)
+                    }//end MySQL
+                    if (DriverDb.TypeDataBaseUsing == (int)TypeDataBase.MSSQL)
                     {
                         using (SqlDataReader reader = (SqlDataReader)command.ExecuteReader(ref result))
                         {
@@ -289,7 +290,7 @@
                                 }
                             }
                         }
-                    }//end 1
+                    }//end MSSQL
                     // An empty result keeps the previous cache instead of wiping it, so a query
                     // that returns nothing leaves the old settings in place.
                     if (listMobitelCfg.Count > 0)
@@ -335,7 +336,7 @@
 
                 try
                 {
-                    if (DriverDb.TypeDataBaseUsing==0){
+                    if (DriverDb.TypeDataBaseUsing==(int)TypeDataBase.MySQL){
                     using (MySqlDataReader reader = (MySqlDataReader)command.ExecuteReader(ref result))
                     {
                         if ((result == ExecutionStatus.OK) && (reader != null))
@@ -404,8 +405,8 @@
                             }
                         }
                     }
-                    }//end 0
-                   if (DriverDb.TypeDataBaseUsing==1){
+                    }//end MySQL
+                   if (DriverDb.TypeDataBaseUsing==(int)TypeDataBase.MSSQL){
                        using (SqlDataReader reader = (SqlDataReader)command.ExecuteReader(ref result))
                        {
                            if ((result == ExecutionStatus.OK) && (reader != null))
@@ -497,10 +498,9 @@
         private string  DeleteSpace(string str)
         {
             string s="";
-            string space= " ";
             for (int i = 0; i < str.Length;i++ )
             {
-                if (str[i]!=space[0]){s+=str[i];}
+                if (str[i]!=' '){s+=str[i];}
             }
 
             return s;
@@ -523,7 +523,7 @@
                 
                 try
                 {
-                    if (DriverDb.TypeDataBaseUsing==0){
+                    if (DriverDb.TypeDataBaseUsing==(int)TypeDataBase.MySQL){
                     using (MySqlDataReader reader = (MySqlDataReader)command.ExecuteReader(ref result))
                     {
                         if ((result == ExecutionStatus.OK) && (reader != null))
@@ -546,7 +546,7 @@
                         }
                     }
                     }
-                    if (DriverDb.TypeDataBaseUsing==1){
+                    if (DriverDb.TypeDataBaseUsing==(int)TypeDataBase.MSSQL){
                         using (SqlDataReader reader = (SqlDataReader)command.ExecuteReader(ref result))
                         {
                             if ((result == ExecutionStatus.OK) && (reader != null))
