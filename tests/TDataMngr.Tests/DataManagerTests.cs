@@ -12,7 +12,7 @@ namespace RALRIRO.TDataMngrLib.Tests
     using Xunit;
 
     /// <summary>
-    /// The DataManager's database jobs against MariaDB.
+    /// The DataManager's database work against MariaDB.
     /// </summary>
     public class DataManagerTests
     {
