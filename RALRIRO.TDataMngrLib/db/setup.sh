@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs MariaDB from Debian's packages where it is missing, starts it, makes the database
 # (default tdatamngr) and its user tdm with password tdm, and loads the schema.
-# Usage: bash 001_RALRIROTDataMngrLib/db/setup.sh [database]
+# Usage: bash RALRIRO.TDataMngrLib/db/setup.sh [database]
 set -euo pipefail
 db=${1:-tdatamngr}
 here=$(cd "$(dirname "$0")" && pwd)
