@@ -4,7 +4,6 @@ namespace RALRIRO.TDataMngrLib.DataManagement.TDBCommand
     using System.Data;
     using RALRIRO.SrvKernel.SrvCommand.Sending;
     using RALRIRO.SrvKernel.SrvDataBase;
-    using RWLog.DriverDataBase;
 
     /// <summary>
     /// Команда удаления диапазонов необработанных данных.

@@ -3,7 +3,6 @@ namespace RALRIRO.TDataMngrLib.DataManagement.TDBCommand
     using System.Data;
     using RALRIRO.SrvKernel.SrvCommand.Sending;
     using RALRIRO.SrvKernel.SrvDataBase;
-    using RWLog.DriverDataBase;
 
     /// <summary>
     /// Команда получения списка диапазонов необработанных данных.

@@ -3,7 +3,6 @@ namespace RALRIRO.TDataMngrLib.DataManagement.TDBCommand
     using System.Data;
     using RALRIRO.SrvKernel.SrvCommand.Sending;
     using RALRIRO.SrvKernel.SrvDataBase;
-    using RWLog.DriverDataBase;
 
     /// <summary>
     /// Команда переноса пересланных данных из буферной таблицы во вторичную таблицу для 64-битных устройств.
